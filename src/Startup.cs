@@ -33,7 +33,7 @@ namespace Sitecore.Framework.Publishing.Data.Tools
             // Configured services go in first so the commandlets can resolve dependencies such as
             // ISchemaInstaller from them.
             _options.Services.ForEach(x => services.Add(x));
-            services.AddLogging();
+            services.AddLogging(x => x.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Trace));
 
             services.AddCommandlets();
         }
