@@ -1,0 +1,1 @@
+CREATE TABLE PublishJobQueue (JobId TEXT NOT NULL REFERENCES PublishJobs (Id));

@@ -1,0 +1,1 @@
+CREATE TABLE PublishManifests (Id TEXT PRIMARY KEY, JobId TEXT NOT NULL);
