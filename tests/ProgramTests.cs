@@ -188,6 +188,19 @@ namespace Sitecore.Framework.Publishing.Data.Tools.Tests
         }
 
         [Fact]
+        public void GlobalFilesInAnySubfolderAndCaseBeatApplicationFiles()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine("config", "global", "more")).FullName;
+            File.WriteAllText(
+                Path.Combine(folder, "SC.Scripts.XML"),
+                "<Settings><Sitecore><Publishing><Services><SchemaInstaller><Options><Scripts>none</Scripts></Options></SchemaInstaller></Services></Publishing></Sitecore></Settings>");
+
+            var (exitCode, output) = Run("list");
+            Assert.Equal(-1, exitCode);
+            Assert.Contains(Path.Combine(AppContext.BaseDirectory, "none"), output);
+        }
+
+        [Fact]
         public void MissingGlobalConfigFolderFails()
         {
             Directory.Delete("config", recursive: true);
