@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Microsoft.Data.Sqlite;
-using Sitecore.Framework.Publishing.Data.Tools;
 using Xunit;
 
 namespace Sitecore.Framework.Publishing.Data.Tools.Tests
