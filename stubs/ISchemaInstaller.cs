@@ -24,7 +24,8 @@ namespace Sitecore.Framework.Publishing.Data
     public record SchemaInformation(string Database, string Name, int InstalledVersion, int AvailableVersion);
 
     /// <summary>
-    /// One schema of one database, with its version before and after an upgrade or downgrade.
+    /// One step of one schema of a database, with the version before and after it; or, for a database that no step
+    /// changed, its version as both.
     /// </summary>
     public record SchemaInstallResult(string Database, int FromVersion, int ToVersion);
 }

@@ -45,16 +45,17 @@ namespace Sitecore.Framework.Publishing.Data
         /// </summary>
         public Task<IEnumerable<SchemaInstallResult>> Upgrade(int version)
         {
-            return Task.FromResult(ForEachSchema((connection, database, schema, installed, available) =>
+            return Task.FromResult(WithUnchanged(ForEachSchema((connection, database, schema, installed, available) =>
             {
-                var target = Math.Max(installed, Math.Min(version, available));
-                for (var step = installed + 1; step <= target; step++)
+                var steps = new List<SchemaInstallResult>();
+                for (var step = installed + 1; step <= Math.Min(version, available); step++)
                 {
                     RunScript(connection, schema, $"{step}.up.sql", step);
+                    steps.Add(new SchemaInstallResult(database, step - 1, step));
                 }
 
-                return new SchemaInstallResult(database, installed, target);
-            }));
+                return steps;
+            })));
         }
 
         /// <summary>
@@ -62,15 +63,29 @@ namespace Sitecore.Framework.Publishing.Data
         /// </summary>
         public Task<IEnumerable<SchemaInstallResult>> Downgrade(int version)
         {
-            return Task.FromResult(ForEachSchema((connection, database, schema, installed, available) =>
+            return Task.FromResult(WithUnchanged(ForEachSchema((connection, database, schema, installed, available) =>
             {
+                var steps = new List<SchemaInstallResult>();
                 for (var step = installed; step > version; step--)
                 {
                     RunScript(connection, schema, $"{step}.down.sql", step - 1);
+                    steps.Add(new SchemaInstallResult(database, step, step - 1));
                 }
 
-                return new SchemaInstallResult(database, installed, Math.Min(installed, version));
-            }));
+                return steps;
+            })));
+        }
+
+        /// <summary>
+        /// Flattens the steps, and gives each database that no step changed one result from its version to the same.
+        /// </summary>
+        private IEnumerable<SchemaInstallResult> WithUnchanged(IEnumerable<List<SchemaInstallResult>> schemas)
+        {
+            var steps = schemas.SelectMany(x => x).ToList();
+            return steps.Concat(GetSchemaInformation().Result
+                .GroupBy(x => x.Database)
+                .Where(x => steps.All(step => step.Database != x.Key))
+                .Select(x => new SchemaInstallResult(x.Key, x.Max(y => y.InstalledVersion), x.Max(y => y.InstalledVersion))));
         }
 
         /// <summary>

@@ -128,11 +128,13 @@ namespace Sitecore.Framework.Publishing.Data.Tools.Tests
         }
 
         [Fact]
-        public void VersionsAboveTheAvailableOneAreRefused()
+        public void VersionsAboveTheAvailableOneOrBelowZeroAreRefused()
         {
             Run("upgrade", "--version", "1");
             Assert.Equal(-1, Run("upgrade", "--version", "3").ExitCode);
             Assert.Equal(-1, Run("reset", "--version", "3", "-f").ExitCode);
+            Assert.Equal(-1, Run("upgrade", "--version", "-1").ExitCode);
+            Assert.Equal(-1, Run("reset", "--version", "-1", "-f").ExitCode);
             Assert.Equal("PublishJobs,PublishManifests,SchemaVersions", Tables("master.db"));
         }
 

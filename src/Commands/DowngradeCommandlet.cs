@@ -83,12 +83,12 @@ namespace Sitecore.Framework.Publishing.Data.Tools.Commands
 
                     // Downgrade the schema
                     var result = await _schemaInstaller.Downgrade(downgradeToVersion);
-                    // Results are grouped per database; from and to are each the maximum over that
-                    // database's steps.
+                    // Results are grouped per database; from is the maximum and to the minimum over
+                    // that database's steps.
                     foreach (var item in result.GroupBy(x => x.Database))
                     {
                         var from = item.ToArray().Max(x => x.FromVersion);
-                        var to = item.ToArray().Max(x => x.ToVersion);
+                        var to = item.ToArray().Min(x => x.ToVersion);
 
                         _logger.LogInformation($"Database: [ {item.Key}] ... COMPLETE [ v{from} => v{to} ]\r\n");
                     }

@@ -46,11 +46,15 @@ namespace Sitecore.Framework.Publishing.Data.Tools.Commands
                 if (commandOptionVersion.HasValue())
                 {
                     upgradeToVersion = int.Parse(commandOptionVersion.Value());
+                    if (upgradeToVersion < 0)
+                    {
+                        _logger.LogInformation("Schema version must be greater than or equal zero.");
+                        return -1;
+                    }
                 }
                 // Example: available 5 and no --version gives 5; "--version 3" gives 3.
                 upgradeToVersion = upgradeToVersion == 0 ? availableVersion : upgradeToVersion;
 
-                // Negative values are not rejected here and pass this check.
                 if (upgradeToVersion > availableVersion)
                 {
                     _logger.LogInformation($"The value of the schema version cannot be greater than {availableVersion}");

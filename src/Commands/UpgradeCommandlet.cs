@@ -44,17 +44,21 @@ namespace Sitecore.Framework.Publishing.Data.Tools.Commands
 
                 if (versionOption.HasValue())
                 {
-                    // int.Parse throws on non-numeric input. Negative values pass the upper-bound
-                    // check below and reach Upgrade unchanged.
+                    // int.Parse throws on non-numeric input.
                     version = int.Parse(versionOption.Value());
+                    if (version < 0)
+                    {
+                        _logger.LogInformation("Schema version must be greater than or equal zero.");
+                        return -1;
+                    }
                 }
 
                 // Zero, whether from an absent option or an explicit "--version 0", means the
                 // newest available version across all databases.
                 version = version == 0 ? availableVersion : version;
 
-                // Only the upper bound is checked. With available versions 5 and 7 the limit is 7,
-                // even for the database that stops at 5.
+                // The upper bound is the newest available version. With available versions 5 and 7
+                // the limit is 7, even for the database that stops at 5.
                 if (version > availableVersion)
                 {
                     _logger.LogInformation($"The value of the schema version must be less than or equal to {availableVersion}");
@@ -65,11 +69,11 @@ namespace Sitecore.Framework.Publishing.Data.Tools.Commands
 
                 var result = await _schemaInstaller.Upgrade(version);
 
-                // One database may return several step results. The highest FromVersion and
-                // ToVersion summarise it, so steps 2=>3 and 3=>4 report as v3 => v4.
+                // One database may return several step results. The lowest FromVersion and the
+                // highest ToVersion summarise it, so steps 2=>3 and 3=>4 report as v2 => v4.
                 foreach (var database in result.GroupBy(x => x.Database))
                 {
-                    var from = database.ToArray().Max(x => x.FromVersion);
+                    var from = database.ToArray().Min(x => x.FromVersion);
                     var to = database.ToArray().Max(x => x.ToVersion);
 
                     // Equal versions mean no step changed this database.
