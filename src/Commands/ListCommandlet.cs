@@ -30,9 +30,7 @@ namespace Sitecore.Framework.Publishing.Data.Tools.Commands
             app.Description = "Lists the installed/available schema versions";
             app.HelpOption(Constants.HelpOptionTemplate);
 
-            // Despite the variable name, this is the details switch; verbose logging is handled in
-            // Main.
-            var verboseOption = app.Option(
+            var detailsOption = app.Option(
                 "-d|--details",
                 "display more details about the schema versions",
                 CommandOptionType.NoValue);
@@ -40,7 +38,7 @@ namespace Sitecore.Framework.Publishing.Data.Tools.Commands
             app.OnExecute(async () =>
             {
                 var schemaInfo = await _schemaInstaller.GetSchemaInformation();
-                if (verboseOption.HasValue())
+                if (detailsOption.HasValue())
                 {
                     PrintDetailedSchemaVersions(schemaInfo);
                 }
