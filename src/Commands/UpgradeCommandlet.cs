@@ -30,8 +30,8 @@ namespace Sitecore.Framework.Publishing.Data.Tools.Commands
             var command = new CommandLineApplication(throwOnUnexpectedArg: true);
             command.Name = "upgrade";
             command.Description = "Upgrade the schema to a specific/latest version";
-            command.HelpOption("-?|-h|--help");
-            var versionOption = command.Option("--version <Version>", "The schema version to upgrade to", CommandOptionType.SingleValue);
+            command.HelpOption(Constants.HelpOptionTemplate);
+            var versionOption = command.Option(Constants.VersionOptionTemplate, "The schema version to upgrade to", CommandOptionType.SingleValue);
 
             command.OnExecute(async () =>
             {
