@@ -83,7 +83,7 @@ namespace Sitecore.Framework.Publishing.Data.Tools.Commands
                     }
                     else
                     {
-                        _logger.LogInformation($"Database: [ {database.Key} ] ... COMPLETE [ v{@from} => v{to} ]");
+                        _logger.LogInformation($"Database: [ {database.Key} ] ... COMPLETE [ v{from} => v{to} ]");
                     }
                 }
 
